@@ -91,7 +91,7 @@ namespace EmberPlus.Core
         /// <returns></returns>
         public string GetGlowXml(GlowContainer glow)
         {
-            return "";
+            return GetXml(glow);
         }
 
         /// <summary>

@@ -1,0 +1,9 @@
+namespace EmberPlus.Core
+{
+    public enum ElementType
+    {
+        Root,
+        Node,
+        Parameter,
+    }
+}
