@@ -1044,10 +1044,11 @@ namespace Truck.Plugin.Template.ViewModel
 
         private void notifyPluginStateChange()
         {
+            bool isBusy = _isBuzy;
             _GuiDispatcher.BeginInvoke(DispatcherPriority.Background, (Action)delegate () {
                 if (pluginStateChangeEventHandler != null)
                 {
-                    pluginStateChangeEventHandler(this, new PluginStateArgs(_isBuzy));
+                    pluginStateChangeEventHandler(this, new PluginStateArgs(isBusy));
                 }
             });
         }
