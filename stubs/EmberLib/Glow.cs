@@ -137,9 +137,10 @@ namespace EmberLib.Glow
         public override TResult Accept<TState, TResult>(IGlowVisitor<TState, TResult> visitor, TState state) => visitor.Visit(this, state);
     }
 
-    public abstract class GlowNodeBase : GlowContainer
+    /// <summary>What nodes and parameters share: a number, and an identifier once known.</summary>
+    public abstract class GlowElementBase : GlowContainer
     {
-        protected GlowNodeBase(BerTag tag) : base(tag, NodeType) { }
+        protected GlowElementBase(BerTag tag, uint type) : base(tag, type) { }
 
         public int Number
         {
@@ -152,6 +153,11 @@ namespace EmberLib.Glow
             get => GetLeaf(1) as string;
             set => SetLeaf(1, value);
         }
+    }
+
+    public abstract class GlowNodeBase : GlowElementBase
+    {
+        protected GlowNodeBase(BerTag tag) : base(tag, NodeType) { }
 
         public GlowElementCollection Children => GetChildren(2);
 
@@ -170,21 +176,9 @@ namespace EmberLib.Glow
         public override TResult Accept<TState, TResult>(IGlowVisitor<TState, TResult> visitor, TState state) => visitor.Visit(this, state);
     }
 
-    public abstract class GlowParameterBase : GlowContainer
+    public abstract class GlowParameterBase : GlowElementBase
     {
         protected GlowParameterBase(BerTag tag) : base(tag, ParameterType) { }
-
-        public int Number
-        {
-            get => (int)(long)(GetLeaf(0) ?? 0L);
-            set => SetLeaf(0, (long)value);
-        }
-
-        public string Identifier
-        {
-            get => GetLeaf(1) as string;
-            set => SetLeaf(1, value);
-        }
 
         public GlowValue Value
         {

@@ -55,7 +55,7 @@ namespace LsmConnectDevice
                     foreach (var element in args.Elementlist.Where(x => x.Type == ElementType.Parameter && x.Value != null))
                     {
                         var parameter = Parameters.FirstOrDefault(x => x.Number == element.Number);
-                        if (parameter != null && parameter.Value.Type == element.Value.Type && parameter.Value.ToString() != element.Value.ToString())
+                        if (parameter != null && parameter.Value.Type == element.Value.Type)
                             changed.AddRange(Set(parameter.Identifier, element.Value));
                     }
                     Send(changed);
@@ -65,28 +65,37 @@ namespace LsmConnectDevice
 
         /// <summary>
         /// Sets a value and returns the parameters that changed; "Connect request" = 1 connects to
-        /// the set XT server and remote.
+        /// the set XT server and remote, and the request goes back to 0.
         /// </summary>
         private static IEnumerable<GlowParameter> Set(string identifier, GlowValue value)
         {
             var parameter = Parameters.First(x => x.Identifier == identifier);
-            parameter.Value = value;
-            Console.WriteLine(identifier + " = " + value);
-            yield return parameter;
+            if (parameter.Value.ToString() != value.ToString())
+            {
+                parameter.Value = value;
+                Console.WriteLine(identifier + " = " + value);
+                yield return parameter;
+            }
 
             if (identifier == "Connect request" && value.Integer == 1)
             {
-                foreach (var connected in Set("Connected XT server IP address", Parameters[1].Value)
-                    .Concat(Set("Connected remote LSM index", Parameters[2].Value))
-                    .Concat(Set("XT server connection status", new GlowValue(2))))
+                foreach (var connected in Set("Connected XT server IP address", Value("XT server IP address"))
+                    .Concat(Set("Connected remote LSM index", Value("Remote LSM index")))
+                    .Concat(Set("XT server connection status", new GlowValue(2)))
+                    .Concat(Set("Connect request", new GlowValue(0))))
                     yield return connected;
             }
+        }
+
+        private static GlowValue Value(string identifier)
+        {
+            return Parameters.First(x => x.Identifier == identifier).Value;
         }
 
         private static void Send(IEnumerable<GlowParameter> parameters)
         {
             var root = new GlowRootElementCollection();
-            foreach (var parameter in parameters)
+            foreach (var parameter in parameters.Distinct())
                 root.Insert(new GlowParameter(parameter.Number) { Identifier = parameter.Identifier, Value = parameter.Value, Type = parameter.Value.Type });
             if (root.Elements.Any())
                 _provider.Write(root);

@@ -39,7 +39,6 @@ namespace LsmConnect.Tests
         {
             public readonly EmberPlusProvider Provider;
             public readonly List<EmberDataEventArgs> Queries = new List<EmberDataEventArgs>();
-            public readonly AutoResetEvent QueryReceived = new AutoResetEvent(false);
 
             public Box(int port)
             {
@@ -58,7 +57,6 @@ namespace LsmConnect.Tests
                     {
                         Provider.Write(DeviceNode(Parameter(1, "gain", new GlowValue(5)), Parameter(2, "name", new GlowValue("box"))));
                     }
-                    QueryReceived.Set();
                 };
             }
 
@@ -132,14 +130,13 @@ namespace LsmConnect.Tests
             var box = new Box(port);
             var consumer = new EmberPlusConsumer("127.0.0.1", port);
             ConnectAndFetch(consumer);
-            box.QueryReceived.Reset();
 
             Assert.True(consumer.ModifyParameterValue("NAME", "other"));
             Assert.False(consumer.ModifyParameterValue("gain", "not a number"));
             Assert.False(consumer.ModifyParameterValue("unknown", "1"));
 
-            Assert.True(box.QueryReceived.WaitOne(Timeout));
-            var notice = box.Queries.Last();
+            EmberDataEventArgs notice = null;
+            Assert.True(SpinWait.SpinUntil(() => { lock (box.Queries) return (notice = box.Queries.Find(q => q.Elementlist != null)) != null; }, Timeout));
             Assert.Equal("Node", notice.Args);
             var node = Assert.Single(notice.Elementlist);
             Assert.Equal(ElementType.Node, node.Type);
