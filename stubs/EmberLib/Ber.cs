@@ -98,7 +98,7 @@ namespace BerLib
             _bytes = bytes;
         }
 
-        public int Position { get; set; }
+        public int Position { get; private set; }
         public int Length => _bytes.Count;
 
         public byte ReadByte()

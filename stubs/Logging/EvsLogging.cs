@@ -24,7 +24,7 @@ namespace EVS.Logging
         /// <summary>Lowest level that is written.</summary>
         public LoggingLevel LoggingLevel { get; set; } = LoggingLevel.Info;
 
-        public void Write(LoggingLevel level, string message)
+        internal void Write(LoggingLevel level, string message)
         {
             if (level < LoggingLevel)
                 return;
