@@ -32,8 +32,9 @@ namespace LsmConnect.Tests
         }
 
         /// <summary>
-        /// A provider whose root holds node 1 "device"; asked for that node, it sends parameters
-        /// 1 "gain" (integer) and 2 "name" (string). Queries are recorded.
+        /// A provider whose root holds node 1 "device" and node 2 "empty"; asked for node 1, it sends
+        /// parameters 1 "gain" (integer) and 2 "name" (string), and for node 2 the bare node, which
+        /// has no children. Queries are recorded.
         /// </summary>
         private class Box
         {
@@ -51,11 +52,18 @@ namespace LsmConnect.Tests
                     {
                         var root = new GlowRootElementCollection();
                         root.Insert(new GlowNode(1) { Identifier = "device" });
+                        root.Insert(new GlowNode(2) { Identifier = "empty" });
                         Provider.Write(root);
                     }
                     else if (args.Args == "Node" && args.EmberArgs is GlowNode node && node.Number == 1)
                     {
                         Provider.Write(DeviceNode(Parameter(1, "gain", new GlowValue(5)), Parameter(2, "name", new GlowValue("box"))));
+                    }
+                    else if (args.Args == "Node" && args.EmberArgs is GlowNode empty && empty.Number == 2)
+                    {
+                        var root = new GlowRootElementCollection();
+                        root.Insert(new GlowNode(2));
+                        Provider.Write(root);
                     }
                 };
             }
@@ -96,8 +104,10 @@ namespace LsmConnect.Tests
             Assert.Equal(5, configuration["gain"].Value.LongValue);
             Assert.Equal(ParameterType.String, configuration["name"].Value.Type);
             Assert.Equal("box", configuration["name"].Value.StringValue);
-            // The root query, then the node query walked as its node and its command.
-            Assert.Equal(new[] { "Command", "Node", "Command" }, box.Queries.Select(q => q.Args));
+            // The root query, then each node query walked as its node and its command; the empty
+            // node is asked once.
+            Thread.Sleep(200);
+            Assert.Equal(new[] { "Command", "Node", "Command", "Node", "Command" }, box.Queries.Select(q => q.Args));
             consumer.Disconnect();
         }
 

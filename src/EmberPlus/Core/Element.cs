@@ -12,6 +12,7 @@ namespace EmberPlus.Core
     {
         private readonly Element _parent;
         private readonly List<Element> _children = new List<Element>();
+        private bool _directoryRequested;
 
         private Element(Element parent, ElementType type, int number)
         {
@@ -32,6 +33,12 @@ namespace EmberPlus.Core
         public GlowValue Value { get; private set; }
 
         /// <summary>
+        /// True once a tree received after GetDirectory carried this node: it is explored, even
+        /// when it has no children.
+        /// </summary>
+        public bool DirectoryReceived { get; private set; }
+
+        /// <summary>
         /// A GlowParameterType constant.
         /// </summary>
         public int ParameterType { get; private set; }
@@ -41,6 +48,7 @@ namespace EmberPlus.Core
         /// </summary>
         public GlowContainer GetDirectory()
         {
+            _directoryRequested = true;
             return Address(new GlowCommand(GlowCommandType.GetDirectory));
         }
 
@@ -126,7 +134,8 @@ namespace EmberPlus.Core
             var child = GetOrAddChild(ElementType.Node, glow.Number);
             if (glow.Identifier != null)
                 child.Identifier = glow.Identifier;
-            return child.VisitElements(glow.Children) | glow.Identifier != null;
+            child.DirectoryReceived |= child._directoryRequested;
+            return child.VisitElements(glow.Children) | glow.Identifier != null | child.DirectoryReceived;
         }
 
         public bool Visit(GlowParameter glow, object state)

@@ -108,7 +108,7 @@ namespace EmberPlus.Core
                 {
                     // ExploreElement requests at most one directory per root update and returns
                     // true once a request is sent, so the configuration is only built after a full
-                    // pass finds no node left without children.
+                    // pass finds no node left unexplored.
                     if (!ExploreElement(_rootElement))
                     
                     {
@@ -353,14 +353,16 @@ namespace EmberPlus.Core
             if (elem.Type == ElementType.Node || elem.Type == ElementType.Root)
             {
 
-                // A node with a null or empty child list is treated as not yet explored and gets a
-                // GetDirectory request. A node that really has no children is therefore asked
-                // again on every pass.
+                // A node with a null or empty child list gets a GetDirectory request until its
+                // answer arrives; a node that really has no children is then explored.
                 var childElements = elem.Children != null ? elem.Children.ToList() : null;
                 if (childElements == null || childElements.Count == 0)
                 {
-                    LoggingManager.Instance.AddLog(LoggingLevel.Info, "EmberPlusConsumer.ExploreElement: Get directory of " + PrintElement(elem));
-                    result = SendData(elem.GetDirectory());
+                    if (!elem.DirectoryReceived)
+                    {
+                        LoggingManager.Instance.AddLog(LoggingLevel.Info, "EmberPlusConsumer.ExploreElement: Get directory of " + PrintElement(elem));
+                        result = SendData(elem.GetDirectory());
+                    }
                 }
                 else
                 {
@@ -435,10 +437,7 @@ namespace EmberPlus.Core
                 switch (type)
                 {
                     case ParameterType.LongInteger:
-                        // For integer parameters, Value is cast to GlowMinMax, which throws if the
-                        // device sends another value form. The outer catch in GlowRootReady then
-                        // skips that update.
-                        parameter.Value.LongValue = ((GlowMinMax)elem.Value).Integer;
+                        parameter.Value.LongValue = elem.Value.Integer;
                         break;
 
                     case ParameterType.String:

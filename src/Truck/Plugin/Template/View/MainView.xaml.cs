@@ -157,7 +157,7 @@ namespace Truck.Plugin.Template.View
 
         private void _LsmRemoteComboBox_OnDropDownOpened(object sender, EventArgs e)
         {
-            if (_XtServerIpAddressComboBox.IsDropDownOpen)
+            if (_LsmRemoteComboBox.IsDropDownOpen)
             {
                 var mainViewModel = (MainViewModel)this.DataContext;
                 RefreshConfigurationParameters(mainViewModel.pluginConfiguration, 

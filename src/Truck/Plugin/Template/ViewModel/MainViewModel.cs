@@ -664,7 +664,7 @@ namespace Truck.Plugin.Template.ViewModel
                 switch (xtServerConnectionError)
                 {
                     case XtServerConnectionError.MulticamStopped: connectionErrorDescription = serverName + " unreacheable - The multicam on " + serverName + " has been stopped"; break;
-                    case XtServerConnectionError.LSMAssociationRemoved: connectionErrorDescription = "Disconnected - The LSM on has been deactivated"; break;
+                    case XtServerConnectionError.LSMAssociationRemoved: connectionErrorDescription = "Disconnected - The LSM on " + serverName + " has been deactivated"; break;
                     case XtServerConnectionError.EventCallbackTimeout: connectionErrorDescription = serverName + " unreacheable - Check your IT multicast infrastructure"; break;
                     case XtServerConnectionError.LSMAlreadyAssociated: connectionErrorDescription = serverName + " unreacheable - LSM already connected to another tablet"; break;
                     case XtServerConnectionError.InvalidBaseConfiguration: connectionErrorDescription = serverName + " unreacheable - Invalid base configuration"; break;
@@ -688,7 +688,7 @@ namespace Truck.Plugin.Template.ViewModel
                 {
                     foreach (Device device in availableXtServers)
                     {
-                        if ((device.IPAddresses.Count > 0) && (device.IPAddresses[0].ToString().Equals(connectedXtServerIpAddress)))
+                        if ((device.IPAddresses != null) && (device.IPAddresses.Count > 0) && (device.IPAddresses[0].ToString().Equals(connectedXtServerIpAddress)))
                         {
                             xtServerName = device.Name;
                             break;
@@ -827,13 +827,16 @@ namespace Truck.Plugin.Template.ViewModel
         {
             LoggingManager.Instance.AddLog(LoggingLevel.Info, "MainViewModel: Connection lost detected - clear ember+ adapter");
             // Clearing the adapter is posted to the UI thread, while the state reset below runs at
-            // once on the calling thread.
+            // once on the calling thread. Only the adapter that lost its connection is cleared, not
+            // one created since.
             _GuiDispatcher.BeginInvoke(DispatcherPriority.Background, (Action)delegate ()
             {
                 try
                 {
-                    _lsmConnectState.emberAdapter.Disconnect();
-                    _lsmConnectState.emberAdapter = null;
+                    if (_lsmConnectState.emberAdapter == sender)
+                    {
+                        Disconnect();
+                    }
                 }
                 catch (Exception e)
                 {
@@ -861,10 +864,11 @@ namespace Truck.Plugin.Template.ViewModel
             }
 			if (_lsmConnectState.connectedToDevice)
 			{
+				// The auto-reset event is set by the ready callback; a Set left over from an
+				// earlier fetch is cleared first, so the wait is for the new data.
+				configurationReadyEvent.Reset();
 				if (_lsmConnectState.emberAdapter.GetDeviceConfiguration())
 				{
-					// The auto-reset event is set by the ready callback; a Set left over from an
-					// earlier fetch would let this return before the new data arrives.
 					success = configurationReadyEvent.WaitOne(TimeSpan.FromSeconds(2));
 					if (_lsmConnectState.deviceVersionCode != LsmConnectState._supportedDeviceVersionCode)
 					{
