@@ -65,8 +65,7 @@ namespace EmberPlus.Core
                 }
                 catch { }
 
-            // The cast to object forces a reference null test, bypassing any overloaded operator.
-            if ((object) oldReader != null)
+            if (oldReader != null)
                 oldReader.Dispose();
         }
 
@@ -81,7 +80,7 @@ namespace EmberPlus.Core
             lock (_sync)
                 reader = _reader;
 
-            if ((object) reader != null)
+            if (reader != null)
                 reader.ReadBytes(buffer, 0, count);
         }
 
@@ -157,7 +156,7 @@ namespace EmberPlus.Core
             var root = e.Root as GlowContainer;
             var visitor = Element.CreateRoot();
 
-            if ((object) root != null)
+            if (root != null)
             {
                 if (root.Accept<object, bool>(visitor, null))
                 {
