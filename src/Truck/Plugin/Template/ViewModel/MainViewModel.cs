@@ -172,7 +172,7 @@ namespace Truck.Plugin.Template.ViewModel
             //  by parsing the setup, if possible.
             if (pluginConfiguration.xtServerIdentifier.isGuidValid())
             {
-                Device xtServer = getDeviceFromGui(pluginConfiguration.xtServerIdentifier.guid.ToString());
+                Device xtServer = getDeviceFromGuid(pluginConfiguration.xtServerIdentifier.guid.ToString());
                 if (xtServer == null)
                 {
                     LoggingManager.Instance.AddLog(LoggingLevel.Info, "ImportConfiguration - XT server Guid not present in truck setup: " + pluginConfiguration.xtServerIdentifier.ToString());
@@ -281,7 +281,7 @@ namespace Truck.Plugin.Template.ViewModel
                 // truck setup.
                 IPAddress ipAddress = _lsmConnectState.pluginConfiguration.xtServerIdentifier.isIpAdressValid() ? 
                                         _lsmConnectState.pluginConfiguration.xtServerIdentifier.ipAddress : 
-                                        getIpAddressFromGui(_lsmConnectState.pluginConfiguration.xtServerIdentifier.guid.ToString());
+                                        getIpAddressFromGuid(_lsmConnectState.pluginConfiguration.xtServerIdentifier.guid.ToString());
 
                 // If no address can be found, applySucceeded stays false and the exception below
                 // carries an empty message.
@@ -319,8 +319,8 @@ namespace Truck.Plugin.Template.ViewModel
             //Update plugin configuration with available information from setup
             if (_lsmConnectState.pluginConfiguration.xtServerIdentifier.isGuidValid())
             {
-                Device xtServerFromGui = getDeviceFromGui(_lsmConnectState.pluginConfiguration.xtServerIdentifier.guid.ToString());
-                if (xtServerFromGui == null)
+                Device xtServerFromGuid = getDeviceFromGuid(_lsmConnectState.pluginConfiguration.xtServerIdentifier.guid.ToString());
+                if (xtServerFromGuid == null)
                 {
                     //Remove device from config if Guid is not found in setup
                     _lsmConnectState.pluginConfiguration.xtServerIdentifier = XtServerIdentifier.NewInstance();
@@ -331,7 +331,7 @@ namespace Truck.Plugin.Template.ViewModel
                 else
                 {
                     //Update device IP address from config if Guid is found in setup
-                    IPAddress ipAddress = getIpAddressFromDevice(xtServerFromGui);
+                    IPAddress ipAddress = getIpAddressFromDevice(xtServerFromGuid);
                     // Addresses are compared as strings. If the stored address is null, this call
                     // throws.
                     if (ipAddress != null && !_lsmConnectState.pluginConfiguration.xtServerIdentifier.ipAddress.ToString().Equals(ipAddress.ToString()))
@@ -343,7 +343,7 @@ namespace Truck.Plugin.Template.ViewModel
                     }
                 }
             }
-            //Update device GUI from config if IP address is found in setup
+            //Update device GUID from config if IP address is found in setup
             else if (_lsmConnectState.pluginConfiguration.xtServerIdentifier.isIpAdressValid())
             {
                 Device xtServerFromIpAddress = getDeviceFromIpAddress(_lsmConnectState.pluginConfiguration.xtServerIdentifier.ipAddress);
@@ -376,7 +376,7 @@ namespace Truck.Plugin.Template.ViewModel
 			{
                 // This lookup uses the GUID, so an identifier that holds only an IP address fails
                 // here even if that address is in the setup.
-                Device xtServer = getDeviceFromGui(_lsmConnectState.pluginConfiguration.xtServerIdentifier.guid.ToString());
+                Device xtServer = getDeviceFromGuid(_lsmConnectState.pluginConfiguration.xtServerIdentifier.guid.ToString());
                 if (xtServer == null)
                 {
                     isValid = false;
@@ -649,8 +649,8 @@ namespace Truck.Plugin.Template.ViewModel
                         else switch (xtServerConnectionStatus)
                         {
                             case XtServerConnectionStatus.NotConnected: connectionState = getConnectionErrorDescription(xtServerName, xtServerConnectionError); break;
-                            case XtServerConnectionStatus.Connecting: connectionState = "Connecting to " + xtServerName + ", Remote " + ((int)connectedRemoteLsmIndex + 1); break;
-                            case XtServerConnectionStatus.Connected: connectionState = "Connected to " + xtServerName + ", Remote " + ((int)connectedRemoteLsmIndex + 1); break;
+                            case XtServerConnectionStatus.Connecting: connectionState = "Connecting to " + xtServerName + ", Remote " + (connectedRemoteLsmIndex + 1); break;
+                            case XtServerConnectionStatus.Connected: connectionState = "Connected to " + xtServerName + ", Remote " + (connectedRemoteLsmIndex + 1); break;
                             default: break;
                         }
                     }
@@ -885,7 +885,7 @@ namespace Truck.Plugin.Template.ViewModel
                 {
                     _lsmConnectState.pluginConfiguration = new LsmConnectConfiguration();
                     _lsmConnectState.pluginConfiguration.remoteLsmIndex = _lsmConnectState.deviceConfiguration.remoteLsmIndex;
-                    string guid = getGuiFromIpAddress(_lsmConnectState.deviceConfiguration.xtServerIPAddress);
+                    string guid = getGuidFromIpAddress(_lsmConnectState.deviceConfiguration.xtServerIPAddress);
                     Guid guidAsGuid = Guid.Empty;
                     if (!string.IsNullOrEmpty(guid) && Guid.TryParse(guid, out guidAsGuid))
                     {
@@ -1075,7 +1075,7 @@ namespace Truck.Plugin.Template.ViewModel
             // below.
             if (0 <= xtServerConnectionStatus && xtServerConnectionStatus <= 2)
             {
-                connectionStatus = (LsmConnectState.XtServerConnectionStatus)(int)xtServerConnectionStatus;
+                connectionStatus = (LsmConnectState.XtServerConnectionStatus)xtServerConnectionStatus;
             }
             return connectionStatus;
         }
@@ -1085,7 +1085,7 @@ namespace Truck.Plugin.Template.ViewModel
             LsmConnectState.XtServerConnectionError connectionError = LsmConnectState.XtServerConnectionError.NoError;
             if (0 <= xtServerConnectionError && xtServerConnectionError <= 8)
             {
-                connectionError = (LsmConnectState.XtServerConnectionError)(int)xtServerConnectionError;
+                connectionError = (LsmConnectState.XtServerConnectionError)xtServerConnectionError;
             }
             return connectionError;
         }
@@ -1102,12 +1102,12 @@ namespace Truck.Plugin.Template.ViewModel
             if (ipAdressBytes.Length != subnetMaskBytes.Length)
                 throw new ArgumentException("Lengths of IP address and subnet mask do not match.");
 
-            byte[] broadcastAddress = new byte[ipAdressBytes.Length];
-            for (int i = 0; i < broadcastAddress.Length; i++)
+            byte[] networkAddress = new byte[ipAdressBytes.Length];
+            for (int i = 0; i < networkAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
+                networkAddress[i] = (byte)(ipAdressBytes[i] & (subnetMaskBytes[i]));
             }
-            return new IPAddress(broadcastAddress);
+            return new IPAddress(networkAddress);
         }
 
         private Device getDeviceFromIpAddress(IPAddress xtServerIpAddress)
@@ -1116,20 +1116,20 @@ namespace Truck.Plugin.Template.ViewModel
             return getAvailableXtServers(truckSetupGateway).Find(x => (x.IPAddresses != null && x.IPAddresses.Count > 0 && x.IPAddresses[0].Equals(xtServerIpAddress.ToString())));
         }
 
-        private Device getDeviceFromGui(string xtServerGui)
+        private Device getDeviceFromGuid(string xtServerGuid)
         {
-            return getAvailableXtServers(truckSetupGateway).Find(x => (x.Guid != null && xtServerGui != null && x.Guid.Equals(xtServerGui)));
+            return getAvailableXtServers(truckSetupGateway).Find(x => (x.Guid != null && xtServerGuid != null && x.Guid.Equals(xtServerGuid)));
         }
 
-        private string getGuiFromIpAddress(IPAddress xtServerIpAddress)
+        private string getGuidFromIpAddress(IPAddress xtServerIpAddress)
         {
             Device device = getDeviceFromIpAddress(xtServerIpAddress);
             return (device == null) ? (null) : (device.Guid);
         }
 
-        private IPAddress getIpAddressFromGui(string xtServerGui)
+        private IPAddress getIpAddressFromGuid(string xtServerGuid)
         {
-            Device device = getDeviceFromGui(xtServerGui);
+            Device device = getDeviceFromGuid(xtServerGuid);
             IPAddress ipAddress = null;
             if ((device != null) && (device.IPAddresses != null) && (device.IPAddresses.Count > 0))
             {
