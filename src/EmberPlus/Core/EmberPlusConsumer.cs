@@ -478,7 +478,7 @@ namespace EmberPlus.Core
             bool result = false;
             GlowValue newValue;
             if (elem != null && elem.Type == ElementType.Parameter && 
-                GlowValue.TryParse(value, elem.ParameterType, System.Globalization.CultureInfo.CurrentCulture,out newValue))
+                GlowValue.TryParse(value, elem.ParameterType, CultureInfo.CurrentCulture,out newValue))
             {
                 result =  SendData(elem.SetParameterValue(newValue));
             }

@@ -64,7 +64,7 @@ namespace Truck.Plugin.LSMConnect
         {
             try
             {
-                LoggingManager.Instance.AddLog(TORBETOR.Logging.LoggingLevel.Detailed, "LSMConnectPlugin.ApplyConfiguration(rebootIfNeeded: " + restartApplicationIfNeeded + ", progress: " + $"I)");
+                LoggingManager.Instance.AddLog(TORBETOR.Logging.LoggingLevel.Detailed, "LSMConnectPlugin.ApplyConfiguration(rebootIfNeeded: " + restartApplicationIfNeeded + ", progress: I)");
                 // Progress is optional, and the parameterless overload passes null; on failure the
                 // 100% report is never sent.
                 if (progress != null)
