@@ -12,7 +12,7 @@ using Xunit;
 namespace LsmConnect.Tests
 {
     /// <summary>
-    /// The offline configuration jobs, through MainViewModel as LSMConnectPlugin uses it.
+    /// Configuring offline, through MainViewModel as LSMConnectPlugin uses it.
     /// </summary>
     public class ConfigurationTests
     {

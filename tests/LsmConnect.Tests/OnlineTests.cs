@@ -42,7 +42,7 @@ namespace LsmConnect.Tests
     }
 
     /// <summary>
-    /// The online jobs, through MainViewModel with the box stand-in on 127.0.0.1.
+    /// Going online, refreshing and applying, through MainViewModel with the box stand-in on 127.0.0.1.
     /// </summary>
     [Collection("Link box on port 9192")]
     public sealed class OnlineTests : IDisposable
